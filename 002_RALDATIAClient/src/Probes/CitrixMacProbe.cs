@@ -1,0 +1,71 @@
+using Microsoft.Extensions.Logging;
+using System;
+using System.Diagnostics;
+
+namespace RALDATIA.Client.Probes
+{
+    /// <summary>
+    /// Runs a PowerShell script and returns its output only when the output starts with the
+    /// upper-cased Prefix.
+    /// </summary>
+    public class CitrixMacProbe : Probe
+    {
+        public const string ProbeType = "citrixmac";
+        public string Prefix { get; }
+        private readonly ILogger _logger;
+
+        public CitrixMacProbe(
+            string name,
+            string prefix,
+            ILogger logger)
+            : base(name)
+        {
+            _logger = logger;
+            Prefix = prefix;
+        }
+
+        public override string Type => ProbeType;
+
+        public override string Identification => ProbeType;
+
+        public override string Value
+        {
+            get
+            {
+                try
+                {
+                    Process cmd = new()
+                    {
+                        StartInfo =
+                        {
+                            UseShellExecute = false,
+                            RedirectStandardOutput = true,
+                            RedirectStandardError= true,
+                            FileName = @"C:\windows\system32\windowspowershell\v1.0\powershell.exe",
+                            Arguments = @"-WindowStyle Hidden c:\XdClientIdTools\wfapi_psaccess\getClientIpAddr.ps1",
+                            WindowStyle = ProcessWindowStyle.Hidden,
+                            CreateNoWindow = true
+                        }
+                    };
+
+                    cmd.Start();
+                    // Line breaks are removed so that a trailing newline does not end up in the
+                    // value.
+                    string result = cmd.StandardOutput.ReadToEnd().Replace("\n", "").Replace("\r", "");
+                    // Standard error is read after standard output and then discarded. Standard
+                    // output is read to the end before waiting for exit.
+                    string error = cmd.StandardError.ReadToEnd();
+                    cmd.WaitForExit();
+
+                    // An empty or null Prefix matches any output, including empty output.
+                    return result.IndexOf((Prefix ?? string.Empty).ToUpper(), StringComparison.Ordinal) == 0 ? result : string.Empty;
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "CitrixMacProbe: Error while getting value");
+                    return string.Empty;
+                }
+            }
+        }
+    }
+}
