@@ -10,5 +10,6 @@ public enum ApplicationState
     Remote,
     Error,
     NotAuthorized,
-    Terminating
+    Terminating,
+    Locked
 }

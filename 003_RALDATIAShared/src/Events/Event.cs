@@ -1,6 +1,6 @@
 using System;
 
-namespace RALDATIA.Client.Events
+namespace RALDATIA.Shared.Events
 {
     // Define the Event class for event handling
     public class Event : IEquatable<Event?>
