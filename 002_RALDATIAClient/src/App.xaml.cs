@@ -124,7 +124,7 @@ public partial class App : Application
         // marshalled onto the UI dispatcher. Invoke blocks until StartBrowser has returned.
         Application.Current.Dispatcher.Invoke(delegate
                                               {
-                                                  (Application.Current.MainWindow as ClientForm)?.StartBrowser();
+                                                  (Application.Current.MainWindow as ClientForm)?.StartBrowser(true);
                                               });
         InitFileWatcher();
     }

@@ -17,14 +17,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Input;
-using RALDATIA.Client.Enums;
 using RALDATIA.Client.Infrastructure;
 using RALDATIA.Client.Services;
 using RALDATIA.Client.Settings;
-using RALDATIA.Resources;
 using RALDATIA.Shared;
 using RALDATIA.Shared.Domain;
-using RALDATIA.Shared.Enums;
 using RALDATIA.Shared.Events;
 using RALDATIA.Shared.Extensions;
 using RALDATIA.Shared.Interfaces;
@@ -89,6 +86,7 @@ public partial class ClientForm : Window
         _logger.LogInformation("ClientForm: $InitializeComponent");
         _cts = new CancellationTokenSource();
         InitializeComponent();
+        trayIcon.ForceCreate(false);
         _configurationService.ConfigurationUpdated += OnConfigurationUpdated;
 
         // Until the constructor finishes, the Advanced button in the about window stays hidden and
@@ -241,9 +239,9 @@ public partial class ClientForm : Window
 
     public void StartBrowser(bool showClientForm, Event? eventType = null)
     {   
-        // The browser is started only when the caller asks to show it and the state is Connected
+        // The browser is started only when the caller asks to show it and the state is Running
         // or Remote; in every other state this method does nothing.
-        if (!showClientForm || (_applicationState != ApplicationState.Connected && _applicationState != ApplicationState.Remote ))
+        if (!showClientForm || (_applicationState != ApplicationState.Running && _applicationState != ApplicationState.Remote ))
         {
             return;
         }
@@ -374,7 +372,7 @@ public partial class ClientForm : Window
     {
         trayIcon.Visibility = Visibility.Visible;
 
-        trayIcon.Icon = _configurationService.GetIcon(ApplicationState.Off);
+        trayIcon.Icon = _configurationService.GetIcon(ApplicationState.Initializing);
         trayIcon.ToolTipText = AppResources.YouAreNotConnected;
 
         var menu = new System.Windows.Controls.ContextMenu();
@@ -443,14 +441,14 @@ public partial class ClientForm : Window
 
 
         // States without a case below keep an empty tooltip.
-        trayIcon.ToolTipText = _applicationState != ApplicationState.Connected ? "" : AppResources.YouAreLoggedOn; 
+        trayIcon.ToolTipText = _applicationState != ApplicationState.Running ? "" : AppResources.YouAreLoggedOn; 
 
         switch (_applicationState)
         {
-            case ApplicationState.Connected:
+            case ApplicationState.Running:
                 trayIcon.ToolTipText = AppResources.YouAreLoggedOn;
                 break;
-            case ApplicationState.Off:
+            case ApplicationState.Initializing:
                 trayIcon.ToolTipText = AppResources.YouAreNotConnected;
                 break;
             case ApplicationState.Error:
@@ -798,9 +796,9 @@ public partial class ClientForm : Window
         // The "eventname" probe value is shown as the last event rather than in the probe list.
         foreach (var item in _communicationService.ProbeValues)
         {
-            if (item.propName == "eventname")
+            if (item.Name == "eventname")
             {
-                lblLastEvent.Content = item.value;
+                lblLastEvent.Content = item.Value;
                 continue;
             }
             if (!first)
@@ -808,9 +806,9 @@ public partial class ClientForm : Window
                 tbProbe.Inlines.Add(new LineBreak());
             }
             first = false;
-            var run = new Run(item.propName + " => " + item.value);
+            var run = new Run(item.Name + " => " + item.Value);
             // Probe values flagged as errors are shown in bold.
-            if (item.isError)
+            if (item.IncludeWithEvent)
             {
                 run.FontWeight = FontWeights.Bold;
             }

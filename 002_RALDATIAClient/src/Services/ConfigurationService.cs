@@ -100,10 +100,9 @@ namespace RALDATIA.Client.Services
                     if (!string.IsNullOrWhiteSpace(selectedUrl))
                     {
                         _configurationUrl = selectedUrl;
-                        // If validation fails, UpdateConfiguration returns false and the loop
-                        // keeps retrying, because the success flag is still set on the next line.
-                        UpdateConfiguration(await _apiService.GetConfigurationDataAsync(selectedUrl));
-                        _initializationSucceeded = true;
+                        // If the download or validation fails, UpdateConfiguration returns false
+                        // and the loop keeps retrying.
+                        _initializationSucceeded = UpdateConfiguration(await _apiService.GetConfigurationDataAsync(selectedUrl));
                     }
                 }
                 catch (InvalidURLException)

@@ -44,7 +44,7 @@ namespace RALDATIA.Client.Services
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
             _logger.LogInformation("Initializing HeartbeatService...");
-            ApplicationState applicationState = ApplicationState.Unknown;
+            ApplicationState applicationState = ApplicationState.Initializing;
             _applicationStateService.SetApplicationState(applicationState);
 
             // Waits, polling every 10 ms, until the configuration has loaded. The stopping token
