@@ -365,8 +365,8 @@ public partial class ClientForm : Window
 
 
     /// <summary>
-    /// Builds the minimal menu shown before configuration is loaded. The icon always shows the Off
-    /// state at this point.
+    /// Builds the minimal menu shown before configuration is loaded. The icon always shows the
+    /// Initializing state at this point.
     /// </summary>
     private void SetTrayIconPropertiesWhileStarting(bool notAuthorized = false)
     {
@@ -807,7 +807,7 @@ public partial class ClientForm : Window
             }
             first = false;
             var run = new Run(item.Name + " => " + item.Value);
-            // Probe values flagged as errors are shown in bold.
+            // Probe values that were newly included with the event are shown in bold.
             if (item.IncludeWithEvent)
             {
                 run.FontWeight = FontWeights.Bold;
