@@ -153,6 +153,7 @@ namespace RALDATIA.Client.Services
             HttpResponseMessage response = await client.GetAsync(url);
             if (response.IsSuccessStatusCode)
             {
+                Directory.CreateDirectory(GarleVikEnvironment.AppUpdateFolder);
                 await using var fileStream = new FileStream(downloadPath, FileMode.Create);
                 await response.Content.CopyToAsync(fileStream);
             }
