@@ -588,8 +588,8 @@ public partial class ClientForm : Window
 
     private bool GetShowMeState()
     {
-        // When no value is stored, the default is "true", so users start in the shown state.
-        return Convert.ToBoolean(Registry.GetValue(@"HKEY_CURRENT_USER\Software\GarleVik", "ShowMeState", "true"));
+        // When no value or key is stored, the default is "true", so users start in the shown state.
+        return Convert.ToBoolean(Registry.GetValue(@"HKEY_CURRENT_USER\Software\GarleVik", "ShowMeState", "true") ?? "true");
     }
 
 

@@ -75,8 +75,8 @@ public class InterProcessService : IInterProcessService
 
                 try
                 {
-                    // A missing key or value yields -1, which takes the centered default branch.
-                    var browserWindowMaximized = Convert.ToInt32(Registry.GetValue("HKEY_CURRENT_USER\\Software\\BelveLia\\GarleVik\\ClientBrowser", "Maximized", -1));
+                    // A missing key (null) or value yields -1, which takes the centered default branch.
+                    var browserWindowMaximized = Convert.ToInt32(Registry.GetValue("HKEY_CURRENT_USER\\Software\\BelveLia\\GarleVik\\ClientBrowser", "Maximized", -1) ?? -1);
                     if (browserWindowMaximized == 1)
                     {
                         mainWindow.WindowState = WindowState.Maximized;

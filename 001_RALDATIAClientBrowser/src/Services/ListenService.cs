@@ -27,8 +27,8 @@ namespace RALDATIA.ClientBrowser.Services
         protected override void OnDoWork(DoWorkEventArgs e)
         {
             bool exit = false;
-            // Loops until one message has been read; every failure, including a bad JSON payload,
-            // is retried after a pause.
+            // Loops until one message has been read; every failure to read it is retried after a
+            // pause, while a bad JSON payload ends the worker with that error.
             while (!exit)
             {
                 try
@@ -40,8 +40,8 @@ namespace RALDATIA.ClientBrowser.Services
                     var reader = new StreamString(_pipe);
                     string message = reader.ReadString();
                     _pipe.Close();
-                    // Set before deserializing, yet an exception there still skips the end of the
-                    // loop body, so reading starts again.
+                    // Set before deserializing, so an exception there is not retried but leaves
+                    // the worker as its error.
                     exit = true;
 
                     var interProcess = JsonSerializer.Deserialize<InterProcesDto>(message);
@@ -51,8 +51,9 @@ namespace RALDATIA.ClientBrowser.Services
                         InterProcess = interProcess;
                     }
                 }
-                catch
+                catch when (!exit)
                 {
+                    _pipe?.Dispose();
                     // Pauses 500 ms so a missing server is not polled in a tight loop.
                     Task.Delay(500).Wait();
                 }
