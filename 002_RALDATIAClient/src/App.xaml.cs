@@ -118,7 +118,7 @@ public partial class App : Application
 
     private void OnFileChanged(object sender, FileSystemEventArgs e)
     {
-        _fileSystemWatcher = null;
+        _fileSystemWatcher?.Dispose();
         _logger.LogInformation("launch-browser-request.txt changed, starting browser.");
         // FileSystemWatcher raises Changed on a thread-pool thread, so the window call is
         // marshalled onto the UI dispatcher. Invoke blocks until StartBrowser has returned.

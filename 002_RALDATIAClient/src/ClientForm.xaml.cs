@@ -282,8 +282,9 @@ public partial class ClientForm : Window
 
         _logger.LogInformation("Browser process was started {id} {title}", _browserProcess.Id, _browserProcess.MainWindowTitle);
 
+        // A short pause lets a freshly started browser create its window before it is raised.
+        Task.Delay(100).GetAwaiter().GetResult();
         SetForegroundWindow(_browserProcess.MainWindowHandle);
-        Task.Delay(100);
 
 
         var windowSettings = _configurationService.Configuration?.ApplicationSettings?.WindowSettings;
@@ -328,7 +329,8 @@ public partial class ClientForm : Window
         }
         else
         {
-            _interProcessServiceClient.InvokeAsync(x => x.Process(args), _cts.Token);
+            _interProcessServiceClient.InvokeAsync(x => x.Process(args), _cts.Token)
+                .ContinueWith(task => _logger.LogError(task.Exception, "The browser could not be handed its page"), TaskContinuationOptions.OnlyOnFaulted);
         }
 
     }
@@ -822,6 +824,7 @@ public partial class ClientForm : Window
         lblIP.Content = GetExternalIPAddress();
 
         tbConfigurationUrl.Text = ReplaceSingleUnderscoresByDoubleUnderscores(_configurationService.ConfigurationUrl);
+        tbConfigurationUrl.MouseLeftButtonDown -= CopyContentsToClipboard;
         tbConfigurationUrl.MouseLeftButtonDown += CopyContentsToClipboard;
 
         lblDeviceAdvanced.Content = ReplaceSingleUnderscoresByDoubleUnderscores(device);
@@ -831,10 +834,12 @@ public partial class ClientForm : Window
 
 
         tbAppDataFolder.Text = GarleVikEnvironment.AppDataFolder;
+        tbAppDataFolder.MouseLeftButtonDown -= CopyContentsToClipboard;
         tbAppDataFolder.MouseLeftButtonDown += CopyContentsToClipboard;
 
         lblDesktop.Content = ReplaceSingleUnderscoresByDoubleUnderscores(_virtualDesktopStatusService?.Name ?? string.Empty);
 
+        tbProbe.MouseLeftButtonDown -= CopyContentsToClipboard;
         tbProbe.MouseLeftButtonDown += CopyContentsToClipboard;
 
 
@@ -884,7 +889,7 @@ public partial class ClientForm : Window
         return label.Replace("_", "__");
     }
 
-    private void CopyContentsToClipboard(object sender, MouseButtonEventArgs e)
+    private async void CopyContentsToClipboard(object sender, MouseButtonEventArgs e)
     {
         // Only a double-click copies the text; single clicks are ignored.
         if (e.ClickCount == 2)
@@ -897,7 +902,9 @@ public partial class ClientForm : Window
                 }
                 catch
                 {
-                    Task.Delay(100);
+                    // The clipboard may be held by another program: one more try after a pause.
+                    await Task.Delay(100);
+                    Clipboard.SetText(textBlock.Text);
                 }
             }
         }
@@ -936,7 +943,8 @@ public partial class ClientForm : Window
                 "https://icanhazip.com",
                 "https://wtfismyip.com/text"};
 
-            using (var httpClient = new HttpClient())
+            // A short timeout keeps the about window from freezing while offline.
+            using (var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(2) })
             {
                 httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/4.0 (Compatible; Windows NT 5.1; MSIE 6.0) (compatible; MSIE 6.0; Windows NT 5.1; .NET CLR 1.1.4322; .NET CLR 2.0.50727)");
                 foreach (var url in urlList)

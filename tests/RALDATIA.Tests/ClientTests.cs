@@ -151,6 +151,11 @@ public class EventSenderTests(StubServer server)
         Assert.Null(sent["ignored"]);
         // The reply's configuration replaces the one with the added formats.
         Assert.Equal(3, tray.Get<IConfigurationService>().Configuration.ApplicationSettings.EventSettings.Formats.Count);
+
+        // Formats without a device still make an event.
+        tray.Get<IConfigurationService>().Configuration.ApplicationSettings.EventSettings.Formats.RemoveAll(format => format.Name == "device");
+        Assert.Equal(ApplicationState.Running, await tray.Get<IEventSenderService>().SendSignInAsync());
+        Assert.Null((await tray.EventsReceivedAsync()).Last()!["device"]);
     }
 
     [Fact]
@@ -249,6 +254,8 @@ public class EventRuleTests(StubServer server)
         Assert.Equal("1.4.0", update.LatestVersion);
         Assert.Equal("1.2.0", update.MinRequiredVersion);
         Assert.Null(new TrayProgram(server, "north", "carol").Get<ICommunicationService>().CheckForUpdates(null));
+        tray.Get<IConfigurationService>().Configuration.ApplicationSettings.EventSettings = null;
+        Assert.Null(communicationService.CheckForUpdates(null));
     }
 
     [Fact]
@@ -271,10 +278,27 @@ public class EventRuleTests(StubServer server)
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(1));
         await heartbeat.StopAsync(stop.Token).ContinueWith(_ => { });
 
+        // Stopping ends the wait between heartbeats.
+        Assert.True(heartbeat.ExecuteTask!.IsCompleted);
         Assert.Equal(before + 1, (await NamesAsync(tray)).Count(name => name == "signin"));
         var probes = await server.GetAsync($"api/v2/tray/sessions/{storage.GetValue("SessionId")}/devices");
         Assert.Equal("heartbeat-pc", (string)probes.Single()!["probes"]!["computer"]![0]!);
         Assert.Equal(ApplicationState.Running, tray.Get<IApplicationStateService>().CurrentApplicationState);
+    }
+
+    [Fact]
+    public async Task HeartbeatServiceStopsWhileTheConfigurationIsAwaited()
+    {
+        var tray = new TrayProgram(server, "north", "carol");
+        var heartbeat = ActivatorUtilities.CreateInstance<HeartbeatService>(tray.Provider, (IConfigurationService)new InitializedConfiguration(tray.Get<IConfigurationService>()));
+
+        await heartbeat.StartAsync(default);
+        // Lets the service reach its wait for the configuration, which never arrives.
+        await Task.Delay(300);
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        await heartbeat.StopAsync(stop.Token).ContinueWith(_ => { });
+
+        Assert.True(heartbeat.ExecuteTask!.IsCompleted);
     }
 }
 

@@ -34,7 +34,7 @@ namespace RALDATIA.Client.Probes
             {
                 try
                 {
-                    Process cmd = new()
+                    using Process cmd = new()
                     {
                         StartInfo =
                         {
@@ -49,12 +49,12 @@ namespace RALDATIA.Client.Probes
                     };
 
                     cmd.Start();
+                    // Standard error is read alongside standard output, so that neither pipe fills
+                    // up and blocks the script, and then discarded.
+                    var error = cmd.StandardError.ReadToEndAsync();
                     // Line breaks are removed so that a trailing newline does not end up in the
-                    // value.
+                    // value. Standard output is read to the end before waiting for exit.
                     string result = cmd.StandardOutput.ReadToEnd().Replace("\n", "").Replace("\r", "");
-                    // Standard error is read after standard output and then discarded. Standard
-                    // output is read to the end before waiting for exit.
-                    string error = cmd.StandardError.ReadToEnd();
                     cmd.WaitForExit();
 
                     // An empty or null Prefix matches any output, including empty output.

@@ -93,8 +93,7 @@ namespace RALDATIA.Client.Services
 
                 if (currentVersion == autoUpdateConfiguration.MinRequiredVersion)
                 {
-                    _logger.LogInformation(@"The application is up to date.");
-                    return;
+                    _logger.LogInformation(@"The application has the minimum required version.");
                 }
 
                 if (string.IsNullOrEmpty(autoUpdateConfiguration.LatestVersion)
@@ -119,8 +118,8 @@ namespace RALDATIA.Client.Services
         private bool IsUpdateRequired(string currentVersion, string minRequiredVersion)
         {
             string[] versionTokens = currentVersion.Split('.');
-            string[] minRequiredVersionTokens = minRequiredVersion.Split('.');
-            for (int i = 0; i < (versionTokens.Length - 1); i++)
+            string[] minRequiredVersionTokens = minRequiredVersion?.Split('.') ?? [];
+            for (int i = 0; i < Math.Min(versionTokens.Length - 1, minRequiredVersionTokens.Length); i++)
             {
                 //Because beta version is 3.5.1.31.1, if update required the last one is not checked.
                 int versionPart = int.Parse(versionTokens[i]);
@@ -150,13 +149,15 @@ namespace RALDATIA.Client.Services
             }
 
             using HttpClient client = new HttpClient();
-            HttpResponseMessage response = await client.GetAsync(url);
-            if (response.IsSuccessStatusCode)
+            using HttpResponseMessage response = await client.GetAsync(url);
+            response.EnsureSuccessStatusCode();
+            Directory.CreateDirectory(GarleVikEnvironment.AppUpdateFolder);
+            // Written under another name first, so that a cut-off download is never taken as the installer.
+            await using (var fileStream = new FileStream(downloadPath + ".part", FileMode.Create))
             {
-                Directory.CreateDirectory(GarleVikEnvironment.AppUpdateFolder);
-                await using var fileStream = new FileStream(downloadPath, FileMode.Create);
                 await response.Content.CopyToAsync(fileStream);
             }
+            File.Move(downloadPath + ".part", downloadPath, true);
         }
     }
 }

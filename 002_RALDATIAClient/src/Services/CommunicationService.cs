@@ -151,7 +151,7 @@ namespace RALDATIA.Client.Services
             var stringContent = new StringContent(parameters, Encoding.UTF8, "application/json");
             _logger.LogInformation("Post to URL {url} with body {body} ", url, parameters);
 
-            var response = await httpClient.PostAsync(url, stringContent, cancellationToken);
+            using var response = await httpClient.PostAsync(url, stringContent, cancellationToken);
             var content = await response.Content.ReadAsStringAsync(cancellationToken);
 
             _logger.LogInformation("Received {content} with statuscode {statuscode}", content, response.StatusCode);
@@ -291,7 +291,7 @@ namespace RALDATIA.Client.Services
                         }
                     }
 
-                    _logger.LogInformation("Device identified as: " + _currentValues["device"]);
+                    _logger.LogInformation("Device identified as: " + _currentValues.GetValueOrDefault("device"));
                 }
                 else
                 {
@@ -377,14 +377,19 @@ namespace RALDATIA.Client.Services
             string configUrl = alternativeUpdateDomain;
             if (string.IsNullOrEmpty(configUrl))
             {
+                if (_configurationService.Configuration.ApplicationSettings.EventSettings?.v2Url == null)
+                {
+                    return null;
+                }
+
                 Uri uri = new Uri(_configurationService.Configuration.ApplicationSettings.EventSettings.v2Url);
-                configUrl = uri.OriginalString.Replace(uri.LocalPath, string.Empty);
+                configUrl = uri.GetLeftPart(UriPartial.Authority);
             }
 
             var httpClient = GetHttpClient();
             try
             {
-                using var httpRequest = new HttpRequestMessage(HttpMethod.Get, configUrl + "/api/v1/flw/autoUpdate?userName=" + GetUsernameList());
+                using var httpRequest = new HttpRequestMessage(HttpMethod.Get, configUrl + "/api/v1/flw/autoUpdate?userName=" + Uri.EscapeDataString(GetUsernameList()));
                 httpRequest.Headers.Add("token", AccessToken.AccessToken);
 
                 using (var response = httpClient.Send(httpRequest))
@@ -430,7 +435,7 @@ namespace RALDATIA.Client.Services
             {
                 _logger.LogInformation("Request to url {url}", url);
 
-                var response = httpClient.GetAsync(url).GetAwaiter().GetResult();
+                using var response = httpClient.GetAsync(url).GetAwaiter().GetResult();
 
                 _logger.LogInformation("Request to url {url} returned {statuscode}", url, response.StatusCode);
 

@@ -47,11 +47,10 @@ namespace RALDATIA.Client.Services
             ApplicationState applicationState = ApplicationState.Initializing;
             _applicationStateService.SetApplicationState(applicationState);
 
-            // Waits, polling every 10 ms, until the configuration has loaded. The stopping token
-            // is not observed here.
+            // Waits, polling every 10 ms, until the configuration has loaded or the service stops.
             while (!_configurationService.InitializationSucceeded)
             {
-                await Task.Delay(10);
+                await Task.Delay(10, stoppingToken);
             }
 
             // Starts as false, so an active desktop on the first pass sends a sign-in rather than
@@ -107,8 +106,8 @@ namespace RALDATIA.Client.Services
                     _logger.LogError(ex, "Exception in Heartbeat service.");
                 }
 
-                // The delay ignores stoppingToken, so shutdown can wait up to one full interval.
-                await Task.Delay(TimeSpan.FromSeconds(heartBeatTimeout));
+                // The delay ends when the service stops, so shutdown does not wait for the interval.
+                await Task.Delay(TimeSpan.FromSeconds(heartBeatTimeout), stoppingToken);
             }
         }
     }

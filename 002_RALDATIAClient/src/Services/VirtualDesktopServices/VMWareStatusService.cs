@@ -31,9 +31,9 @@ namespace RALDATIA.Client.Services.VirtualDesktopServices
 
         public bool IsActive()
         {
-            // _VMWareKey is cleared when the last key search was less than an hour ago.
+            // _VMWareKey is cleared when the last key search was more than an hour ago.
             if (_lastUpdateVMWareKey.HasValue &&
-                _lastUpdateVMWareKey.Value > DateTime.Now.AddHours(-1))
+                _lastUpdateVMWareKey.Value < DateTime.Now.AddHours(-1))
             {
                 _VMWareKey = string.Empty;
             }
