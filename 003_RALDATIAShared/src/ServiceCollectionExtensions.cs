@@ -17,10 +17,9 @@ namespace RALDATIA.Shared
         {
             services.AddSingleton<IApiService, ApiService>();
             services.AddSingleton<ISessionService, SessionService>();
-            // This registers SessionService a second time under IApplicationStateService, so the
-            // container builds a separate instance from the ISessionService one and state set
-            // through one is not seen through the other.
-            services.AddSingleton<IApplicationStateService, SessionService>();
+            // The same SessionService instance serves IApplicationStateService, so state set
+            // through one is seen, with its event, through the other.
+            services.AddSingleton<IApplicationStateService>(serviceProvider => (SessionService)serviceProvider.GetRequiredService<ISessionService>());
             services.AddSingleton<IUsernameService, UsernameService>();
             services.AddSingleton<IDeviceService, DeviceService>();
             services.AddSingleton<IEventSenderService, EventSenderService>();

@@ -175,6 +175,11 @@ public class EventSenderTests(StubServer server)
         gone.Get<IConfigurationService>().Configuration.ApplicationSettings.EventSettings.v2Url = server.Url + "api/v2/tray/events/west";
         gone.Get<IConfigurationService>().UpdateConfiguration(gone.Get<IConfigurationService>().Configuration);
         Assert.Equal(ApplicationState.Error, await gone.Get<IEventSenderService>().SendSignInAsync());
+
+        // An unreachable server is tried a few times, then the state is Error.
+        gone.Get<IConfigurationService>().Configuration.ApplicationSettings.EventSettings.v2Url = "https://127.0.0.1:1/api/v2/tray/events/north";
+        gone.Get<IConfigurationService>().UpdateConfiguration(gone.Get<IConfigurationService>().Configuration);
+        Assert.Equal(ApplicationState.Error, await gone.Get<IEventSenderService>().SendSignInAsync().WaitAsync(TimeSpan.FromSeconds(30)));
     }
 }
 

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using RALDATIA.Shared.Devices;
+using RALDATIA.Shared.Domain;
 using RALDATIA.Shared.Events;
 using RALDATIA.Shared.Interfaces;
 
@@ -117,6 +118,18 @@ public class SessionServiceTests(StubServer server)
         Assert.NotEqual(expired, renewed);
         Assert.Equal(0, await ProbesReceived(renewed));
         Assert.Empty(await server.GetAsync($"api/v2/tray/sessions/{expired}/devices"));
+    }
+
+    [Fact]
+    public void ApplicationStateIsTheSessionServicesState()
+    {
+        var provider = Provider();
+        var changes = new List<ApplicationState>();
+        provider.GetRequiredService<ISessionService>().ApplicationStateChanged += (_, state) => changes.Add(state);
+
+        provider.GetRequiredService<IApplicationStateService>().SetApplicationState(ApplicationState.Running);
+
+        Assert.Equal([ApplicationState.Running], changes);
     }
 
     [Fact]

@@ -36,10 +36,10 @@ public class ApiService: IApiService
         var response = await _httpClient.PostAsync($"api/v2/tray/sessions", new StringContent(json, Encoding.UTF8, "application/json"));
         
         var responseBody = await response.Content.ReadAsStringAsync();
-        // A failed status yields the error shape with code, message and status, and a success
-        // yields the session user shape. A body that is empty or "null" deserializes to null.
+        // A failed status yields the error shape with code, message and status (only the status
+        // when the body is no JSON error), and a success yields the session user shape.
         return !response.IsSuccessStatusCode ? 
-            JsonSerializer.Deserialize<SessionResponse>(responseBody, new JsonSerializerOptions{PropertyNameCaseInsensitive = true}) :
+            Deserialize<SessionResponse>(responseBody) ?? new SessionResponse { Status = ((int)response.StatusCode).ToString() } :
             JsonSerializer.Deserialize<SessionUserResponse>(responseBody, new JsonSerializerOptions {PropertyNameCaseInsensitive = true});
     }
 
@@ -56,16 +56,16 @@ public class ApiService: IApiService
             return new SessionResponse{Code = "200",};
         }
         
-        // Other replies are read as an error body. If it holds no parseable numeric status,
-        // HttpStatusCode reports 500.
-        return JsonSerializer.Deserialize<SessionResponse>(responseBody, new JsonSerializerOptions {PropertyNameCaseInsensitive = true});
+        // Other replies are read as an error body, or give only their status when it is no JSON.
+        // If it holds no parseable numeric status, HttpStatusCode reports 500.
+        return Deserialize<SessionResponse>(responseBody) ?? new SessionResponse { Status = ((int)response.StatusCode).ToString() };
     }
 
     public async Task<IList<Organization>> GetOrganizations(string userNames)
     {
         // This URL is absolute, so it ignores the base address, and the user names go into the
-        // query unescaped.
-        var url = $"http://client.example/api/v1/pelrenix/orgs/me?userName={userNames}";
+        // query escaped.
+        var url = $"http://client.example/api/v1/pelrenix/orgs/me?userName={Uri.EscapeDataString(userNames)}";
         
         var data = await GetAsync<List<Organization>>(url);
         // Any failure inside GetAsync gives null, which turns into an empty list here, so callers

@@ -46,8 +46,9 @@ namespace RALDATIA.Shared.Devices
                     _logger.LogDebug("Visit: {deviceProbeVisitor} => No value", nameof(WifiDeviceProbeVisitor));
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.LogWarning(ex, "Visit: {deviceProbeVisitor} failed", nameof(WifiDeviceProbeVisitor));
             }
         }
 

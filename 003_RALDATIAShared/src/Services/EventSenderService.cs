@@ -146,7 +146,7 @@ namespace RALDATIA.Shared.Services
                 return _applicationStateService.CurrentApplicationState;
             }
 
-            // Stays Error if the event is filtered out by FireOn or a non-HTTP exception occurs.
+            // Stays Error if the event is filtered out by FireOn or no send gets a reply.
             var updatedApplicationState = ApplicationState.Error;
             try
             {
@@ -163,6 +163,7 @@ namespace RALDATIA.Shared.Services
                     return ApplicationState.Running;
                 }
 
+                var sendAttempts = 0;
                 bool resendEvent;
                 do
                 {
@@ -204,7 +205,13 @@ namespace RALDATIA.Shared.Services
                         catch (HttpRequestException ex)
                         {
                             _logger.LogError(ex, "SendEventAsync: HttpRequestException");
-                            resendEvent = true;
+                            // Resent at most twice, a second apart, so an unreachable server
+                            // neither spins nor keeps the semaphore; then the state is Error.
+                            resendEvent = ++sendAttempts < 3;
+                            if (resendEvent)
+                            {
+                                await Task.Delay(TimeSpan.FromSeconds(1));
+                            }
                         }
                         catch (Exception ex)
                         {
