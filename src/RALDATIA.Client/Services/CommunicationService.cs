@@ -57,7 +57,7 @@ namespace RALDATIA.Client.Services
             _usernameService = usernameService;
             AccessToken = new AccessTokenStorage();
 
-            BuildParametersList(RALDATIA.Shared.Events.Event.Heartbeat);
+            BuildParametersList(Event.Heartbeat);
         }
 
         public List<(string, string, bool)> ProbeValues
@@ -95,7 +95,7 @@ namespace RALDATIA.Client.Services
             return new ReadOnlyDictionary<string, string>(_currentValues);
         }
 
-        public SendEventResponse SendEvent(RALDATIA.Shared.Events.Event eventType)
+        public SendEventResponse SendEvent(Event eventType)
         {
             _logger.LogInformation($"SendEvent for {eventType}");
 
@@ -133,9 +133,9 @@ namespace RALDATIA.Client.Services
             }
         }
 
-        public async Task<SendEventResponse> SendEventAsync(RALDATIA.Shared.Events.Event eventType, CancellationToken cancellationToken)
+        public async Task<SendEventResponse> SendEventAsync(Event eventType, CancellationToken cancellationToken)
         {
-            if ((cancellationToken.IsCancellationRequested && eventType != RALDATIA.Shared.Events.Event.SignOut))
+            if (cancellationToken.IsCancellationRequested && eventType != Event.SignOut)
             {
                 return new SendEventResponse { StatusCode = HttpStatusCode.OK };
             }
@@ -177,9 +177,8 @@ namespace RALDATIA.Client.Services
         {
             _logger.LogDebug("GetUsernameList: Start");
             var userId = string.Join(",", _usernameService.GetUsernames());
-            var result = $"{userId}";
-            _logger.LogInformation("GetUsernameList: " + result);
-            return result;
+            _logger.LogInformation("GetUsernameList: " + userId);
+            return userId;
         }
 
         private T Deserialize<T>(string json)
@@ -201,14 +200,14 @@ namespace RALDATIA.Client.Services
             }
         }
 
-        private string BuildParametersList(RALDATIA.Shared.Events.Event eventType)
+        private string BuildParametersList(Event eventType)
         {
             _semaphoreBuildParametersList.Wait();
             try
             {
                 _logger.LogInformation($"BuildParametersList: Start {eventType}");
 
-                if (eventType != RALDATIA.Shared.Events.Event.SignOut)
+                if (eventType != Event.SignOut)
                 {
                     string userId = GetUsernameList();
                     _currentValues.Clear();

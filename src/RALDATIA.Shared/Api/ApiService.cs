@@ -33,7 +33,7 @@ public class ApiService: IApiService
             {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             });
-        var response = await _httpClient.PostAsync($"api/v2/tray/sessions", new StringContent(json, Encoding.UTF8, "application/json"));
+        var response = await _httpClient.PostAsync("api/v2/tray/sessions", new StringContent(json, Encoding.UTF8, "application/json"));
         
         var responseBody = await response.Content.ReadAsStringAsync();
         // A failed status yields the error shape with code, message and status (only the status
