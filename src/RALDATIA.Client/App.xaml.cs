@@ -33,9 +33,9 @@ public partial class App : Application
         // Both JSON files are optional. With neither present the configuration is empty, so
         // "Logging:Enabled" reads as false and logging is turned off.
         _configuration = new ConfigurationBuilder()
-                         .SetBasePath(Path.Combine(AppContext.BaseDirectory))
+                         .SetBasePath(AppContext.BaseDirectory)
                          .AddJsonFile("appsettings.json", true)
-                         .AddJsonFile($"appsettings.Development.json", true)
+                         .AddJsonFile("appsettings.Development.json", true)
                          .Build();
 
 
@@ -109,7 +109,7 @@ public partial class App : Application
         // Changed more than once, and each raise opens the browser again.
         _fileSystemWatcher = new FileSystemWatcher(GarleVikEnvironment.AppDataFolder)
                              {
-                                 Filter = "launch-browser-request.json",
+                                 Filter = GarleVikEnvironment.LaunchBrowserRequestFile,
                                  NotifyFilter = NotifyFilters.LastWrite
                              };
         _fileSystemWatcher.Changed += OnFileChanged;
@@ -119,7 +119,7 @@ public partial class App : Application
     private void OnFileChanged(object sender, FileSystemEventArgs e)
     {
         _fileSystemWatcher?.Dispose();
-        _logger.LogInformation("launch-browser-request.txt changed, starting browser.");
+        _logger.LogInformation("launch-browser-request.json changed, starting browser.");
         // FileSystemWatcher raises Changed on a thread-pool thread, so the window call is
         // marshalled onto the UI dispatcher. Invoke blocks until StartBrowser has returned.
         Application.Current.Dispatcher.Invoke(delegate
