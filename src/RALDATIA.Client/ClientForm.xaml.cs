@@ -24,6 +24,7 @@ using RALDATIA.Shared;
 using RALDATIA.Shared.Domain;
 using RALDATIA.Shared.Events;
 using RALDATIA.Shared.Extensions;
+using RALDATIA.Shared.Infrastructure;
 using RALDATIA.Shared.Interfaces;
 using RALDATIA.Shared.InterProcess;
 using JKang.IpcServiceFramework.Client;
@@ -436,10 +437,7 @@ public partial class ClientForm : Window
     {
         trayIcon.Visibility = Visibility.Visible;
 
-        var icon = _configurationService.GetIcon(_applicationState);
-
-
-        trayIcon.Icon = icon;
+        trayIcon.Icon = _configurationService.GetIcon(_applicationState);
 
 
         // States without a case below keep an empty tooltip.
@@ -493,7 +491,7 @@ public partial class ClientForm : Window
         
         // The hide/show item appears only when both events are enabled, because each click toggles
         // between them.
-        if (fireOn.Contains("hideme") && fireOn.Contains("showme"))
+        if (fireOn.Contains(Constants.EventTypes.HideMe) && fireOn.Contains(Constants.EventTypes.ShowMe))
         {
             var hideMeMenuItem = new MenuItem { Header = _isShowMeState ? AppResources.HideMe : AppResources.ShowMe };
             hideMeMenuItem.Click += async (s, e) =>
@@ -513,7 +511,7 @@ public partial class ClientForm : Window
             menu.Items.Add(hideMeMenuItem);
         }
 
-        if (fireOn.Contains("showcode"))
+        if (fireOn.Contains(Constants.EventTypes.ShowCode))
         {
             var showCodeMenuItem = new MenuItem { Header = AppResources.ShowCode };
             showCodeMenuItem.Click += async (s, e) =>
@@ -636,7 +634,7 @@ public partial class ClientForm : Window
 
     private void HandleApplicationActions(IEnumerable<ApplicationActionFormat> applicationActions, Event eventType)
     {
-        foreach (var application in applicationActions.Where(x => x.Action == "showWindow"))
+        foreach (var application in applicationActions.Where(x => x.Action == Constants.ApplicationActionTypes.ShowWindow))
         {
             Dispatcher.Invoke(() => StartBrowser(true, eventType));
            
@@ -740,30 +738,29 @@ public partial class ClientForm : Window
 
         btnAdvanced.Visibility = _isInitializationDone ? Visibility.Visible : Visibility.Hidden;
 
-        var usernameget = _communicationService.GetCurrentValue("userid");
-        var deviceget = _communicationService.GetCurrentValue("device");
-        var versionget = _communicationService.GetCurrentValue("version");
+        var username = _communicationService.GetCurrentValue("userid");
+        var device = _communicationService.GetCurrentValue("device");
+        var version = _communicationService.GetCurrentValue("version");
 
 
         tbUserName.Inlines.Clear();
 
         // The user id value holds comma-separated names, and each name is shown on its own line.
-        var usernames = usernameget.Split(',');
+        var usernames = username.Split(',');
 
         var first = true;
-        foreach (var username in usernames)
+        foreach (var u in usernames)
         {
             if (!first)
             {
                 tbUserName.Inlines.Add(new LineBreak());
             }
             first = false;
-            var use = new Run(username);
-            tbUserName.Inlines.Add(use);
+            tbUserName.Inlines.Add(new Run(u));
         }
 
-        lblDevice.Content = deviceget;
-        lblVersion.Content = versionget;
+        lblDevice.Content = device;
+        lblVersion.Content = version;
         // Each username after the first adds one line of 15 units. For example, three names add
         // 30.
         Height += (usernames.Count() - 1) * 15;
@@ -788,8 +785,7 @@ public partial class ClientForm : Window
                 tbUserNameAdvanced.Inlines.Add(new LineBreak());
             }
             first = false;
-            var use = new Run(u);
-            tbUserNameAdvanced.Inlines.Add(use);
+            tbUserNameAdvanced.Inlines.Add(new Run(u));
         }
 
         tbProbe.Inlines.Clear();
@@ -873,7 +869,7 @@ public partial class ClientForm : Window
             // The height is at least 500. At most 6 probe inlines count toward it, and each
             // counted inline adds 15 beyond the first. Line breaks are inlines too. For example, 1
             // username inline and 6 probe inlines give 310 + 6 * 15 = 400, so the height is 500.
-            Height = Math.Max(500, 310 + (((tbUserNameAdvanced.Inlines.Count + Math.Min(tbProbe.Inlines.Count, 6)) / 1 - 1) * 15));
+            Height = Math.Max(500, 310 + ((tbUserNameAdvanced.Inlines.Count + Math.Min(tbProbe.Inlines.Count, 6) - 1) * 15));
         }
 
     }
