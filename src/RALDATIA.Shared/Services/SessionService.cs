@@ -106,8 +106,7 @@ namespace RALDATIA.Shared.Services
             }
 
             var deviceProbes = _deviceService.GetDeviceProbeValues();
-            // This is reference equality unless DeviceProbeValues overrides ==; otherwise, probes
-            // are resent every call.
+            // DeviceProbeValues compares by content, so unchanged probes wait for the interval.
             if (deviceProbes == _deviceProbeValues && NotYetAllowedToSendDeviceProbes)
             {
                 _logger.LogInformation("No changes detected in device probes, skipping send.");
